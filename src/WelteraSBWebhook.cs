@@ -6,11 +6,8 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Steamworks;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.UI;
 
 namespace PelvaVik
@@ -244,6 +241,31 @@ namespace PelvaVik
             pkgsync.Write("ServerBuddySync");
 
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_EventSyncServerBuddy", new object[] { pkgsync });
+        }
+
+        public static void RPC_RequestServerBuddyBypass(long sender, ZPackage pkg)
+        {
+            PelvaVik.SBLogger.LogWarning("Someone made a Bypass Request");
+
+            var peer = ZNet.instance.GetPeer(sender);
+            if (peer == null)
+            {
+                return;
+            }
+
+            string name = peer.m_rpc.GetSocket().GetHostName();
+            string modbypassFile = Paths.BepInExRootPath + "/config/" + PelvaVik.modbypassFileName;
+
+            if (ZNet.instance.m_adminList.Contains(name))
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_AdminEventServerBuddyBypass", new object[] { new ZPackage() });
+            }
+
+            // The mod-bypass file lists one host name a line; Update creates it on a dedicated server.
+            if (File.Exists(modbypassFile) && File.ReadAllLines(modbypassFile).Contains(name))
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_ModEventServerBuddyBypass", new object[] { new ZPackage() });
+            }
         }
 
         public static void RPC_RequestLoadedDLLS(long sender, ZPackage pkg)
