@@ -2,6 +2,7 @@
 // one process, connects them, respawns the player, runs frames and shows the connect-error
 // screen. Everything the plugin logs is printed.
 using System;
+using System.Threading;
 using BepInEx;
 using UnityEngine;
 
@@ -57,3 +58,6 @@ Console.WriteLine("-- connect-error screen");
 FejdStartup startup = new FejdStartup();
 ZNet.RunOn(client, () => startup.ShowConnectError());
 Console.WriteLine(startup.m_connectionFailedError.text);
+
+// The server runs on while its webhook posts go out.
+Thread.Sleep(1000);

@@ -17,6 +17,7 @@ public class ServerPatch
         ZRoutedRpc.instance.Register<ZPackage>("SyncServerBuddy", ServerBypassCheck.RPC_EventSyncServerBuddy);
         ZRoutedRpc.instance.Register<ZPackage>("RequestSyncServerBuddy", ServerBypassCheck.RPC_RequestSyncServerBuddy);
         ZRoutedRpc.instance.Register<ZPackage>("RequestServerBuddyBypass", ServerBypassCheck.RPC_RequestServerBuddyBypass);
+        ZRoutedRpc.instance.Register<ZPackage>("RPC_TestConnectionServerBuddy", ServerBypassCheck.RPC_RequestTestConnectionServerBuddy);
         ZRoutedRpc.instance.Register<ZPackage>("RequestLoadedDLLS", ServerBypassCheck.RPC_RequestLoadedDLLS);
         ZRoutedRpc.instance.Register<ZPackage>("EventLoadedDLLS", ServerBypassCheck.RPC_EventLoadedDLLS);
         ZRoutedRpc.instance.Register<ZPackage>("Event_RequestBadRequestMsgServerBuddy", ServerBypassCheck.RPC_RequestBadRequestMsgServerBuddy);

@@ -56,7 +56,7 @@ public class RPC
         // The request is sent unless both bypass flags are set.
         if (!PelvaVik.adminbypassedUser || !PelvaVik.modbypassedUser)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_RequestServerBuddyBypass", new object[]
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RequestServerBuddyBypass", new object[]
             {
                 new ZPackage()
             });
@@ -90,7 +90,7 @@ public class RPC
         zpackage.Write(string.Join(",", PelvaVik.clientFoundDLLs));
         PelvaVik.pluginsAlreadyLoaded = true;
         PelvaVik.SBLogger.LogWarning("This is a test of logger visibility");
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RPC_RequestLoadedDLLS", new object[]
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "RequestLoadedDLLS", new object[]
         {
             zpackage
         });

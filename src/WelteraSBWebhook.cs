@@ -20,7 +20,7 @@ namespace PelvaVik
         {
             if (ZNet.m_isServer)
             {
-                ZRoutedRpc.instance.Register<ZPackage>("WelteraSBWebhookRequest", new Action<long, ZPackage>(RPC_SendMessage));
+                ZRoutedRpc.instance.Register<ZPackage>("WUNN_AdminAlert", new Action<long, ZPackage>(RPC_SendMessage));
             }
         }
 
@@ -266,6 +266,11 @@ namespace PelvaVik
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_ModEventServerBuddyBypass", new object[] { new ZPackage() });
             }
+        }
+
+        public static void RPC_RequestTestConnectionServerBuddy(long sender, ZPackage pkg)
+        {
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RPC_EventTestConnectionServerBuddy", new object[] { new ZPackage() });
         }
 
         public static void RPC_RequestLoadedDLLS(long sender, ZPackage pkg)

@@ -64,6 +64,8 @@ public class Session
         playerObject.AddComponent<PlayerController>();
         Player.m_localPlayer = playerObject.AddComponent<Player>();
         Chat.instance = new Chat();
+        Cursor.lockState = CursorLockMode.Locked;
+        Cursor.visible = true;
         ServerEnd = new ZRpc(Server, new ZSocket(ClientHost));
         ClientEnd = new ZRpc(Client, new ZSocket("server-host"));
         ZRpc.Connect(ServerEnd, ClientEnd);
@@ -110,6 +112,12 @@ public class Session
         ClientConnects();
         ServerConnects();
         ZNet.RunOn(Client, () => ClientEnd.Invoke("Renberex_ServerBuddy_Version", Package(version)));
+    }
+
+    // A routed call from that side to the server.
+    public void SendToServer(ZNet side, string name, ZPackage package)
+    {
+        ZNet.RunOn(side, () => ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), name, package));
     }
 
     public void Respawn()
