@@ -287,7 +287,7 @@ namespace PelvaVik
 
             var pkgdll = new ZPackage();
 
-            string[] dlls = pkg.ReadString().Trim().Trim().Split(':');
+            string[] dlls = pkg.ReadString().Trim().Trim().Split(',');
 
             List<string> dlllist = dlls.Where(dllName => dllName.EndsWith(".dll")).ToList();
             List<string> otherlist = dlls.Where(dllName => !dllName.EndsWith(".dll")).ToList();
@@ -306,11 +306,9 @@ namespace PelvaVik
                 PelvaVik.SBLogger.LogWarning("File: \"" + name + "\" Other Dlls: " + string.Join(", ", part));
             }
 
-            List<string> whitelist = File.ReadAllLines(Paths.ConfigPath + "/ServerBuddy_Whitelist.txt").ToList();
-
             foreach (string check in dlls)
             {
-                if (whitelist.Contains(check.Trim()))
+                if (PelvaVik.listDLL.Contains(check.Trim().ToLower()))
                 {
                     continue;
                 }

@@ -24,8 +24,6 @@ namespace BepInEx
     {
         // Set by the host before it loads the plugin.
         public static string BepInExRootPath;
-
-        public static string ConfigPath => BepInExRootPath + "/config";
     }
 }
 
