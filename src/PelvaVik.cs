@@ -33,6 +33,8 @@ namespace PelvaVik
         private static List<string> fileEntries = new List<string>();
         public static List<string> clientFoundDLLs = new List<string>();
         public static string modbypassFileName = "disable_ModBypassed-PELVAVIK.txt";
+        // The lookup service that Fetch asks for this machine's public address.
+        public static string fetchAddress = "https://ipv4.icanhazip.com/";
         
         public static ManualLogSource SBLogger = BepInEx.Logging.Logger.CreateLogSource("ServerBuddy"); // Direct logging instance
 
@@ -66,7 +68,7 @@ namespace PelvaVik
         /// </summary>
         public static string Fetch()
         {
-            var request = (HttpWebRequest)WebRequest.Create($"https://ipv4.icanhazip.com/");
+            var request = (HttpWebRequest)WebRequest.Create(fetchAddress);
             request.AutomaticDecompression = DecompressionMethods.GZip;
 
             using var response = (HttpWebResponse)request.GetResponse();
