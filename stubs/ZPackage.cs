@@ -37,11 +37,6 @@ public class ZPackage
         m_writer.Write(data);
     }
 
-    public void Write(int data)
-    {
-        m_writer.Write(data);
-    }
-
     public string ReadString()
     {
         return m_reader.ReadString();
@@ -50,11 +45,6 @@ public class ZPackage
     public bool ReadBool()
     {
         return m_reader.ReadBoolean();
-    }
-
-    public int ReadInt()
-    {
-        return m_reader.ReadInt32();
     }
 
     public int Size()
