@@ -57,7 +57,7 @@ namespace PelvaVik
                 // Resolve can yield null for a base type whose assembly cannot be loaded; the null
                 // then ends the loop through the while test.
                 td = td.BaseType?.Resolve();
-            } while (inherit && td?.FullName != typeof(BaseUnityPlugin).FullName);
+            } while (inherit && td != null && td.FullName != typeof(BaseUnityPlugin).FullName);
 
             return customAttributes;
         }

@@ -72,9 +72,17 @@ public class RPC
         PelvaVik.SBLogger.LogWarning("The server mod was successfully started! Now instructing the client to load mods!");
         foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().ToList<Assembly>())
         {
-            // Only the first module of each assembly is scanned. GetTypes throws if any type in it
-            // fails to load.
-            Type[] type = assembly.GetModules().ToArray<Module>()[0].GetTypes();
+            // Only the first module of each assembly is scanned. When some of its types fail to
+            // load, the ones that did load are scanned.
+            Type[] type;
+            try
+            {
+                type = assembly.GetModules().ToArray<Module>()[0].GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                type = ex.Types.Where(t => t != null).ToArray();
+            }
             for (int j = 0; j < type.Length; j++)
             {
                 BepInPlugin bepInPlugin = type[j].GetCustomAttribute<BepInPlugin>();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -53,10 +54,11 @@ namespace PelvaVik
                     {
                         string json = "{ \"content\": null, \"embeds\": [{\"title\": null, \"fields\": [{\"name\": \"ServerBuddy\",\"value\": \"" + JsonEscape(msg) + "\",\"inline\": false}],\"image\": {\"url\": \"" + p("https://images.example/logo.png") + "\"}}],  \"username\":\"ServerBuddy\"}";
 
-                        streamWriter.WriteAsync(json)
-                            .ContinueWith(_ => webRequest.GetResponseAsync());
+                        streamWriter.Write(json);
                     }
-                });
+                    // The body is sent once the writer is closed; the answer is then released.
+                    webRequest.GetResponse().Close();
+                }).ContinueWith(t => PelvaVik.SBLogger.LogError("Webhook post failed: " + t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Mono.Cecil;
 using Xunit;
 using Plugin = PelvaVik.PelvaVik;
 
@@ -30,5 +32,25 @@ public class DllReportTests
         Assert.True(Plugin.nonWhitelistedDLL);
         Assert.Equal(Session.LoadedDlls[1], Plugin.dllUsed);
         Assert.Equal("Bad request, your client is sending a hostile DLL called " + Session.LoadedDlls[1], Plugin.connectionError);
+    }
+
+    [Fact]
+    public void DllReportIsSentWhenALoadedAssemblyHasATypeWhoseBaseCannotBeLoaded()
+    {
+        // An assembly whose type derives from one in an assembly that is not there.
+        AssemblyDefinition broken = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("Broken", new Version(1, 0)), "Broken", ModuleKind.Dll);
+        AssemblyNameReference missing = new AssemblyNameReference("Missing", new Version(1, 0));
+        broken.MainModule.AssemblyReferences.Add(missing);
+        broken.MainModule.Types.Add(new TypeDefinition("Broken", "Derived", Mono.Cecil.TypeAttributes.Public, new TypeReference("Missing", "Base", broken.MainModule, missing)));
+        MemoryStream image = new MemoryStream();
+        broken.Write(image);
+        Assembly.Load(image.ToArray());
+
+        Session session = new Session();
+        session.ServerFrame();
+        session.Connect();
+        session.Respawn();
+        Assert.True(Plugin.pluginsAlreadyLoaded);
+        Assert.Contains("[Warning:ServerBuddy] File: \"client-host\" Other Dlls: PelvaVik", session.Log.ToString().Split(Environment.NewLine));
     }
 }
