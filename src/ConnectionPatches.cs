@@ -130,24 +130,24 @@ public abstract class RpcHandlers
     public static void RPC_Renberex_ServerBuddy_Version(ZRpc rpc, ZPackage pkg)
     {
         // This is where we handle the version check when the user is in player list. We could skip it with the VerifyClient patch but this is to notify the user
-        string DownloadBaseURL = pkg.ReadString();
+        string version = pkg.ReadString();
         if (ZNet.instance.IsServer())
         {
-            PelvaVik.SBLogger.LogInfo($"Client sent Version: {DownloadBaseURL}.");
+            PelvaVik.SBLogger.LogInfo($"Client sent Version: {version}.");
         }
         else
         {
-            PelvaVik.SBLogger.LogInfo($"Sever bounced back Version: {DownloadBaseURL}."); // Just a bit of logging to know what the server is sending us
+            PelvaVik.SBLogger.LogInfo($"Sever bounced back Version: {version}."); // Just a bit of logging to know what the server is sending us
         }
 
         // This literal must match the string written in RegisterAndCheckVersion. If one changes
         // without the other, every client fails validation.
-        if (DownloadBaseURL == "2.1.0")
+        if (version == "2.1.0")
         {
             if (!ZNet.instance.IsServer())
             {
                 PelvaVik.SBLogger.LogInfo("Received same version from server!");
-                PelvaVik.SBLogger.LogInfo($"Server version: {DownloadBaseURL}");
+                PelvaVik.SBLogger.LogInfo($"Server version: {version}");
                 return;
             }
 
@@ -160,10 +160,10 @@ public abstract class RpcHandlers
         {
             // Set on both sides. ShowConnectionError adds this text to the failure panel while the
             // panel is shown.
-            PelvaVik.connectionError = $"Incompatible ServerBuddy version: {DownloadBaseURL}";
+            PelvaVik.connectionError = $"Incompatible ServerBuddy version: {version}";
             if (!ZNet.instance.IsServer())
             {
-                PelvaVik.SBLogger.LogWarning($"Server has an incompatible ServerBuddy version: {DownloadBaseURL}");
+                PelvaVik.SBLogger.LogWarning($"Server has an incompatible ServerBuddy version: {version}");
                 return;
             }
 

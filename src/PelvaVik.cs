@@ -196,7 +196,7 @@ namespace PelvaVik
                 time++;
             }
 
-            bool flag = false;
+            bool bypassDetected = false;
 
             if (adminbypassedUser)
             {
@@ -216,11 +216,11 @@ namespace PelvaVik
                 SBLogger.LogWarning("User ATTEMPTED to bypass ServerBuddy with " + dllUsed);
                 MSGLOGGER("BYPASSED ServerBuddy with " + dllUsed);
                 connectionError = "Detected uninstalled mods from " + dllUsed;
-                flag = true;
+                bypassDetected = true;
             }
 
             // Disabling PlayerController stops movement input; the cursor is unlocked but hidden.
-            if (player != null && flag)
+            if (player != null && bypassDetected)
             {
                 player.GetComponent<PlayerController>().enabled = false;
                 Cursor.lockState = CursorLockMode.None;

@@ -74,18 +74,18 @@ public class RPC
         {
             // Only the first module of each assembly is scanned. When some of its types fail to
             // load, the ones that did load are scanned.
-            Type[] type;
+            Type[] types;
             try
             {
-                type = assembly.GetModules().ToArray<Module>()[0].GetTypes();
+                types = assembly.GetModules().ToArray<Module>()[0].GetTypes();
             }
             catch (ReflectionTypeLoadException ex)
             {
-                type = ex.Types.Where(t => t != null).ToArray();
+                types = ex.Types.Where(t => t != null).ToArray();
             }
-            for (int j = 0; j < type.Length; j++)
+            for (int j = 0; j < types.Length; j++)
             {
-                BepInPlugin bepInPlugin = type[j].GetCustomAttribute<BepInPlugin>();
+                BepInPlugin bepInPlugin = types[j].GetCustomAttribute<BepInPlugin>();
                 if (bepInPlugin != null)
                 {
                     // GUIDs are appended to the same list that already holds the DLL file names

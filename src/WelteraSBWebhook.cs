@@ -27,18 +27,18 @@ namespace PelvaVik
 
         public static void RPC_SendMessage(long sender, ZPackage pkg)
         {
-            ZNetPeer peer3 = ZNet.instance.GetPeer(sender);
-            string msg = "Message from " + peer3.m_rpc.GetSocket().GetHostName().ToString() + pkg.ReadString();
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            string msg = "Message from " + peer.m_rpc.GetSocket().GetHostName().ToString() + pkg.ReadString();
 
             try
             {
-                peer3.m_rpc.Invoke("ConsoleMessage", new object[] { 498209834 });
-                ZNet.instance.Disconnect(peer3);
+                peer.m_rpc.Invoke("ConsoleMessage", new object[] { 498209834 });
+                ZNet.instance.Disconnect(peer);
             }
             catch
             {
-                peer3.m_rpc.Invoke("ConsoleMessage", new object[] { 3 });
-                ZNet.instance.Disconnect(peer3);
+                peer.m_rpc.Invoke("ConsoleMessage", new object[] { 3 });
+                ZNet.instance.Disconnect(peer);
             }
 
             foreach (string webhook in PelvaVik.webhookLink)
@@ -166,10 +166,10 @@ namespace PelvaVik
 
             if (pkg != null && pkg.Size() > 0)
             {
-                bool receiveddll = pkg.ReadBool();
+                bool dllDetected = pkg.ReadBool();
                 string dll = pkg.ReadString();
 
-                if (!receiveddll)
+                if (!dllDetected)
                 {
                     return;
                 }
@@ -210,13 +210,13 @@ namespace PelvaVik
             if (pkg != null && pkg.Size() > 0)
             {
                 // Read a string from the package
-                string hheader = pkg.ReadString();
+                string message = pkg.ReadString();
 
                 // Check if the string is not empty
-                if (!string.IsNullOrEmpty(hheader))
+                if (!string.IsNullOrEmpty(message))
                 {
                     // Add the string to the Chat instance with the specified type and text
-                    Chat.instance.AddString("ServerBuddy", "<color=#FF0000FF>" + hheader + "</color>", Talker.Type.Normal);
+                    Chat.instance.AddString("ServerBuddy", "<color=#FF0000FF>" + message + "</color>", Talker.Type.Normal);
                 }
             }
         }
