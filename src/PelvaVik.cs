@@ -84,9 +84,8 @@ namespace PelvaVik
             // Scans every subfolder of the BepInEx root, so DLLs outside the plugins folder are
             // also reported.
             fileEntries = Directory.GetFiles(Paths.BepInExRootPath, "*.dll", SearchOption.AllDirectories).ToList();
-            foreach (string filePath in fileEntries)
+            foreach (string path in fileEntries)
             {
-                string path = filePath.ToString();
                 // Keeps only the file name after the last backslash, for example
                 // "C:\\g\\BepInEx\\plugins\\A.dll" gives "A.dll". With no backslash, LastIndexOf
                 // gives -1, so length is 0 and the whole path is kept.
@@ -128,15 +127,15 @@ namespace PelvaVik
             }
             if (!File.Exists(Paths.BepInExRootPath + "/config/" + modbypassFileName))
             {
-                File.WriteAllText((Paths.BepInExRootPath + "/config/" + modbypassFileName).ToString(), "");
+                File.WriteAllText(Paths.BepInExRootPath + "/config/" + modbypassFileName, "");
             }
             if (!File.Exists(Paths.BepInExRootPath + "/config/Weltera/ServerWhitelist.txt"))
             {
-                File.WriteAllText((Paths.BepInExRootPath + "/config/Weltera/ServerWhitelist.txt").ToString(), "");
+                File.WriteAllText(Paths.BepInExRootPath + "/config/Weltera/ServerWhitelist.txt", "");
             }
             if (!File.Exists(Paths.BepInExRootPath + "/config/Weltera/WebhookConfig.txt"))
             {
-                File.WriteAllText((Paths.BepInExRootPath + "/config/Weltera/WebhookConfig.txt").ToString(), "");
+                File.WriteAllText(Paths.BepInExRootPath + "/config/Weltera/WebhookConfig.txt", "");
             }
             // Whitelist entries are lowercased so that matching is not case-sensitive. Blank lines
             // are kept as empty entries.
@@ -161,7 +160,7 @@ namespace PelvaVik
             ZPackage zpackage = new ZPackage();
             string playerName = Player.m_localPlayer.GetPlayerName();
             long playerID = Player.m_localPlayer.GetPlayerID();
-            string worldName = ZNet.m_world.m_name.ToString();
+            string worldName = ZNet.m_world.m_name;
             string text = playerName + $"({playerID})" + " tried to bypass the mod!\n" + "World: " + worldName + s;
             zpackage.Write(text);
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "WUNN_AdminAlert", new object[]
@@ -178,8 +177,7 @@ namespace PelvaVik
             ZPackage zpackage = new ZPackage();
             Player.m_localPlayer.GetPlayerID();
             ZNet.m_world.m_name.ToString();
-            string text = s;
-            zpackage.Write(text);
+            zpackage.Write(s);
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "WUNN_AdminAlert", new object[]
             {
                 zpackage

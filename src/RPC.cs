@@ -70,14 +70,14 @@ public class RPC
             return;
         }
         PelvaVik.SBLogger.LogWarning("The server mod was successfully started! Now instructing the client to load mods!");
-        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().ToList<Assembly>())
+        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             // Only the first module of each assembly is scanned. When some of its types fail to
             // load, the ones that did load are scanned.
             Type[] types;
             try
             {
-                types = assembly.GetModules().ToArray<Module>()[0].GetTypes();
+                types = assembly.GetModules()[0].GetTypes();
             }
             catch (ReflectionTypeLoadException ex)
             {
@@ -90,8 +90,7 @@ public class RPC
                 {
                     // GUIDs are appended to the same list that already holds the DLL file names
                     // from Awake, so the server receives both in one comma-separated string.
-                    string text = bepInPlugin.GUID ?? "";
-                    PelvaVik.clientFoundDLLs.Add(text);
+                    PelvaVik.clientFoundDLLs.Add(bepInPlugin.GUID ?? "");
                 }
             }
         }

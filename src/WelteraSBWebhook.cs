@@ -28,7 +28,7 @@ namespace PelvaVik
         public static void RPC_SendMessage(long sender, ZPackage pkg)
         {
             ZNetPeer peer = ZNet.instance.GetPeer(sender);
-            string msg = "Message from " + peer.m_rpc.GetSocket().GetHostName().ToString() + pkg.ReadString();
+            string msg = "Message from " + peer.m_rpc.GetSocket().GetHostName() + pkg.ReadString();
 
             try
             {
@@ -289,7 +289,7 @@ namespace PelvaVik
 
             var pkgdll = new ZPackage();
 
-            string[] dlls = pkg.ReadString().Trim().Trim().Split(',');
+            string[] dlls = pkg.ReadString().Trim().Split(',');
 
             List<string> dlllist = dlls.Where(dllName => dllName.EndsWith(".dll")).ToList();
             List<string> otherlist = dlls.Where(dllName => !dllName.EndsWith(".dll")).ToList();
@@ -315,7 +315,7 @@ namespace PelvaVik
                     continue;
                 }
 
-                PelvaVik.SBLogger.LogWarning("File: \"" + name + "\" Cheat/Mod Dll Detected: " + check.Trim().ToString());
+                PelvaVik.SBLogger.LogWarning("File: \"" + name + "\" Cheat/Mod Dll Detected: " + check.Trim());
 
                 pkgdll.Write(true);
                 pkgdll.Write(check.Trim());
